@@ -1,0 +1,10 @@
+using System.Net.Sockets;
+
+namespace MobilePhoneSpeaker
+{
+    public class CaputureSoundCard
+    {
+        public SoundCard soundCard;
+        public string IPaddress;
+    }
+}
