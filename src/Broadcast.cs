@@ -6,12 +6,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Text;
 using System.Windows.Forms;
-using CSCore.CoreAudioAPI;
-using CSCore.Win32;
-using CSCore.Codecs;
 using CSCore;
-using CSCore.SoundOut;
-using CSCore.Streams;
 
 namespace MobilePhoneSpeaker
 {	 
@@ -70,6 +65,7 @@ namespace MobilePhoneSpeaker
                 byte[] buffroadcast = System.Text.Encoding.Default.GetBytes(message);
                 using (UdpClient broadcastudpcl = new UdpClient())
                 {
+                    broadcastudpcl.EnableBroadcast = true;
                     while (!stopBroadcastIP)
                     {
                         broadcastudpcl.Send(buffroadcast, buffroadcast.Length, ipeSend);
@@ -138,7 +134,7 @@ namespace MobilePhoneSpeaker
                         }
                         if (recvStr.StartsWith("norlelioStopPlay", StringComparison.Ordinal))
                         {
-                            string brandLabel = recvStr.Substring(13, recvStr.Length - 13);
+                            string brandLabel = recvStr.Substring(recvStr.IndexOf("&") + 1);
                             StopListenAndCapture(remoteIP, brandLabel);
                         }
                         Thread.Sleep(1);

@@ -46,11 +46,11 @@ namespace MobilePhoneSpeaker
                 }
                 else
                 {
-                    // With no exception only the timestamp is written, and ExtraMsg is dropped.
                     curTime = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
                     using (StreamWriter writer = new StreamWriter(LogFileName, true))
                     {
                         writer.WriteLine(curTime);
+                        writer.WriteLine(ExtraMsg);
                         writer.WriteLine();
                         writer.Close();
                     }

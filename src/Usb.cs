@@ -1,0 +1,7 @@
+namespace MobilePhoneSpeaker
+{
+    class Usb
+    {
+        public static bool readyOnCellPhone;
+    }
+}
