@@ -1,4 +1,5 @@
 using System.Collections;
+using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
@@ -11,14 +12,7 @@ namespace MobilePhoneSpeaker
         public static bool IsPortOccupedFun2(int port)
         {
             IPGlobalProperties properties = IPGlobalProperties.GetIPGlobalProperties();
-            foreach (IPEndPoint ep in properties.GetActiveTcpListeners())
-            {
-                if (ep.Port == port)
-                {
-                    return true;
-                }
-            }
-            foreach (IPEndPoint ep in properties.GetActiveUdpListeners())
+            foreach (IPEndPoint ep in properties.GetActiveTcpListeners().Concat(properties.GetActiveUdpListeners()))
             {
                 if (ep.Port == port)
                 {

@@ -43,9 +43,7 @@ namespace MobilePhoneSpeaker
                     }
                     else
                     {
-                        byte[] block = new byte[e.ByteCount];
-                        Array.Copy(e.Data, e.Offset, block, 0, e.ByteCount);
-                        udpClient.Send(block, block.Length, phone);
+                        udpClient.Client.SendTo(e.Data, e.Offset, e.ByteCount, SocketFlags.None, phone);
                     }
                 }
                 catch (Exception ex)
