@@ -81,8 +81,9 @@ namespace MobilePhoneSpeaker
                     broadcastudpcl.Close();
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                LogTool.WriteLog("broadcast error", ex);
             }
         }
 
@@ -155,20 +156,24 @@ namespace MobilePhoneSpeaker
         {
             try 
             {   
-                foreach (CaputureSoundCard cap in soundCardList)
+                lock (soundCardList)
                 {
-                    if (cap.IPaddress == remoteIP)
+                    foreach (CaputureSoundCard cap in soundCardList)
                     {
-                        cap.soundCard.StopCapture();
-                        if (cap.soundCard.udpClient != null)
+                        if (cap.IPaddress == remoteIP)
                         {
-                             cap.soundCard.udpClient.Close();
-                        }
-                        if (cap.soundCard.tcpClient != null)
-                        {
-                            cap.soundCard.tcpClient.Close();
+                            cap.soundCard.StopCapture();
+                            if (cap.soundCard.udpClient != null)
+                            {
+                                 cap.soundCard.udpClient.Close();
+                            }
+                            if (cap.soundCard.tcpClient != null)
+                            {
+                                cap.soundCard.tcpClient.Close();
+                            }
                         }
                     }
+                    soundCardList.RemoveAll(cap => cap.IPaddress == remoteIP);
                 }
             }
             catch(Exception ex)
@@ -183,6 +188,7 @@ namespace MobilePhoneSpeaker
                     playThread.thread.Abort();
                 }
             }
+            playThreadList.RemoveAll(playThread => playThread.IPaddress == remoteIP);
             mobilePhoneLists.Remove(remoteIP);
             mobilePhoneBrandLists.Remove(brandModel);
         }
@@ -196,7 +202,10 @@ namespace MobilePhoneSpeaker
             CaputureSoundCard cap = new CaputureSoundCard();
             cap.soundCard = soundCard;
             cap.IPaddress = remoteIP;
-            soundCardList.Add(cap);
+            lock (soundCardList)
+            {
+                soundCardList.Add(cap);
+            }
             soundCard.udpClient = new UdpClient();
             soundCard.StartCapture(remoteIP, false);
         }
@@ -209,7 +218,10 @@ namespace MobilePhoneSpeaker
             CaputureSoundCard cap = new CaputureSoundCard();
             cap.soundCard = soundCard;
             cap.IPaddress = "127.0.0.1";
-            soundCardList.Add(cap);
+            lock (soundCardList)
+            {
+                soundCardList.Add(cap);
+            }
             soundCard.tcpClient = new TcpClient();
             try
             {
@@ -224,6 +236,11 @@ namespace MobilePhoneSpeaker
             {
                 LogTool.WriteLog("play voice by usb:" + remotePort.ToString(), ex);
                 soundCard.StopCapture();
+                soundCard.tcpClient.Close();
+                lock (soundCardList)
+                {
+                    soundCardList.Remove(cap);
+                }
             }
         }
 
